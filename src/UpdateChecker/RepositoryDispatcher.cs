@@ -43,6 +43,10 @@ namespace Quadatec.RepositoryConnector.UpdateChecker
         /// Gets the link for update zip file 'utilities.zip'
         /// </summary>
         public string UpdateLink { get; private set; }
+        /// <summary>
+        /// Gets or sets the link of the repository file 'repository.json'
+        /// </summary>
+        public string RepositoryLink { get; set; } = "https://updates.example/repository.json";
 
         #endregion
 
@@ -72,7 +76,7 @@ namespace Quadatec.RepositoryConnector.UpdateChecker
             {
                 try
                 {
-                    HttpResponseMessage response = await client.GetAsync("https://updates.example/repository.json");
+                    HttpResponseMessage response = await client.GetAsync(this.RepositoryLink);
                     string json = await response.Content.ReadAsStringAsync();
                     JObject appTree = JObject.Parse(json);
                     this.NewRelease = appTree.SelectToken($"{this.JsonApplicationName}.version").ToString();
