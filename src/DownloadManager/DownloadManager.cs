@@ -79,7 +79,7 @@ namespace Quadatec.RepositoryConnector.DownloadManager
                     StartInfo = new ProcessStartInfo()
                     {
                         FileName = "powershell",
-                        Arguments = $"expand-archive -Force \"{updatePath}\" \"{dir}",
+                        Arguments = $"expand-archive -Force \"{updatePath}\" \"{dir}\"",
                         CreateNoWindow = true,
                         WindowStyle = ProcessWindowStyle.Hidden,
                         UseShellExecute = false,
