@@ -15,12 +15,7 @@ namespace Quadatec.RepositoryConnector.Tests
         static DownloadCenter Center(RepositoryServer server, string app) =>
             new DownloadCenter(new RepositoryDispatcher(app) { CurrentVersion = "1.0.0", RepositoryLink = server.RepositoryLink });
 
-        static string NewFolder()
-        {
-            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            Directory.CreateDirectory(folder);
-            return folder;
-        }
+        static string NewFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
 
         /// <summary>Runs the example's update command, which ends its own process, with its temp folder in tmp</summary>
         static int RunExampleUpdate(RepositoryServer server, string app, string tmp, string appPath)
@@ -28,17 +23,12 @@ namespace Quadatec.RepositoryConnector.Tests
             var start = new ProcessStartInfo("mono", $"Example.exe update {app} 1.0.0 {server.RepositoryLink} \"{appPath}\"")
             {
                 UseShellExecute = false,
-                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true
+                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory
             };
             start.EnvironmentVariables["TMPDIR"] = tmp;
             using (var process = Process.Start(start))
             {
-                var output = process.StandardOutput.ReadToEndAsync();
-                var errors = process.StandardError.ReadToEndAsync();
                 Assert.True(process.WaitForExit(60000), "the example did not end");
-                Console.WriteLine(output.Result + errors.Result);
                 return process.ExitCode;
             }
         }
@@ -48,7 +38,7 @@ namespace Quadatec.RepositoryConnector.Tests
         {
             var error = new TaskCompletionSource<Exception>(TaskCreationOptions.RunContinuationsAsynchronously);
             Center(server, "editor").UpdateTheApp(NewFolder(), ex => error.TrySetResult(ex));
-            return error.Task.Within(60);
+            return RepositoryServer.Within(error.Task, 60);
         }
 
         [Fact]
@@ -63,7 +53,7 @@ namespace Quadatec.RepositoryConnector.Tests
 
                 center.DownloadTheApp(path);
 
-                Assert.Null((await completed.Task.Within(20)).Error);
+                Assert.Null((await RepositoryServer.Within(completed.Task, 20)).Error);
                 Assert.Equal(server.Files["setup.msi"], File.ReadAllBytes(path));
             }
         }
@@ -74,7 +64,6 @@ namespace Quadatec.RepositoryConnector.Tests
             using (var server = new RepositoryServer("editor"))
             {
                 var appPath = NewFolder();
-
                 Assert.Equal(1, RunExampleUpdate(server, "editor", NewFolder(), appPath));
 
                 var copied = Path.Combine(appPath, "changes.txt");
@@ -89,9 +78,7 @@ namespace Quadatec.RepositoryConnector.Tests
             using (var server = new RepositoryServer("viewer", "nolink"))
             {
                 var tmp = NewFolder();
-
                 RunExampleUpdate(server, "viewer", tmp, NewFolder());
-
                 Assert.Equal(server.Files["setup.msi"], File.ReadAllBytes(Path.Combine(tmp, "setup.msi")));
             }
         }

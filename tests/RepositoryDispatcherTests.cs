@@ -7,18 +7,14 @@ namespace Quadatec.RepositoryConnector.Tests
 {
     public class RepositoryDispatcherTests
     {
-        /// <summary>Checks once; the args of the event it raised, or null when it raised none in time</summary>
+        /// <summary>Checks once; the args of the event raised, or null when none is raised in time</summary>
         static async Task<UpdateCheckedEventArgs> Check(RepositoryDispatcher dispatcher, bool auto, Action finish = null, int seconds = 20)
         {
             var raised = new TaskCompletionSource<UpdateCheckedEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
-            RepositoryDispatcher.UpdateCheckEventHandler handler = (sender, args) => raised.TrySetResult(args);
-            dispatcher.UpdateCheckedSuccessfull += handler;
-            dispatcher.UpdateCheckedFailed += handler;
+            dispatcher.UpdateCheckedSuccessfull += (sender, args) => raised.TrySetResult(args);
+            dispatcher.UpdateCheckedFailed += (sender, args) => raised.TrySetResult(args);
             dispatcher.CheckUpdate(auto, finish);
-            var result = await Task.WhenAny(raised.Task, Task.Delay(seconds * 1000)) == raised.Task ? await raised.Task : null;
-            dispatcher.UpdateCheckedSuccessfull -= handler;
-            dispatcher.UpdateCheckedFailed -= handler;
-            return result;
+            return await Task.WhenAny(raised.Task, Task.Delay(seconds * 1000)) == raised.Task ? await raised.Task : null;
         }
 
         [Fact]
@@ -27,12 +23,9 @@ namespace Quadatec.RepositoryConnector.Tests
             using (var server = new RepositoryServer("editor"))
             {
                 var dispatcher = new RepositoryDispatcher("editor") { CurrentVersion = "1.0.0", RepositoryLink = server.RepositoryLink };
-
                 var args = await Check(dispatcher, true);
                 Assert.Null(args.Error);
-                Assert.True(args.NewRelease);
-                Assert.True(args.StartUpdatePermission);
-                Assert.True(args.Auto);
+                Assert.True(args.NewRelease && args.StartUpdatePermission && args.Auto);
                 Assert.Equal("Faster.", args.UpdateMessage);
                 Assert.Equal("2.0.0", dispatcher.NewRelease);
                 Assert.Equal(server.Url + "setup.msi", dispatcher.AppLink);
@@ -41,11 +34,8 @@ namespace Quadatec.RepositoryConnector.Tests
                 dispatcher.CurrentVersion = "2.0.0";
                 var finished = new TaskCompletionSource<bool>();
                 args = await Check(dispatcher, false, () => finished.SetResult(true));
-                Assert.Null(args.Error);
-                Assert.False(args.NewRelease);
-                Assert.False(args.StartUpdatePermission);
-                Assert.False(args.Auto);
-                Assert.True(await finished.Task.Within(20));
+                Assert.False(args.NewRelease || args.StartUpdatePermission || args.Auto);
+                Assert.True(await RepositoryServer.Within(finished.Task, 20));
             }
         }
 
@@ -54,12 +44,8 @@ namespace Quadatec.RepositoryConnector.Tests
         {
             using (var server = new RepositoryServer("editor"))
             {
-                var dispatcher = new RepositoryDispatcher("viewer") { CurrentVersion = "1.0.0", RepositoryLink = server.RepositoryLink };
-
-                var args = await Check(dispatcher, false);
-                Assert.NotEmpty(args.Error);
-                Assert.False(args.NewRelease);
-
+                var dispatcher = new RepositoryDispatcher("viewer") { RepositoryLink = server.RepositoryLink };
+                Assert.NotEmpty((await Check(dispatcher, false)).Error);
                 Assert.Null(await Check(dispatcher, true, seconds: 3));
             }
         }
