@@ -116,15 +116,10 @@ namespace Quadatec.RepositoryConnector.DownloadManager
         }
         private void OnUpdateProgressChanged(int prgrs, string status)
         {
-            //Run in other thread to be exact
-            Task.Run(() =>
+            UpdateProgressChanged?.Invoke(this, new UpdateProgressChangedEventArgs()
             {
-                UpdateProgressChanged?.Invoke(this, new UpdateProgressChangedEventArgs()
-                {
-                    Progress = prgrs,
-                    Status = status
-                });
-
+                Progress = prgrs,
+                Status = status
             });
 
         }
