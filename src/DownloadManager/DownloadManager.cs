@@ -90,11 +90,11 @@ namespace Quadatec.RepositoryConnector.DownloadManager
                 process.Start();
 
                 var errors = process.StandardError.ReadToEnd();
-                var outItem = process.StandardOutput.ReadToEnd();
+                var output = process.StandardOutput.ReadToEnd();
                 if (!string.IsNullOrEmpty(errors))
                     throw new Exception(errors);
-                if (!string.IsNullOrEmpty(outItem))
-                    throw new Exception(outItem);
+                if (!string.IsNullOrEmpty(output))
+                    throw new Exception(output);
 
                 OnUpdateProgressChanged(100, "Files extracted, starting update...");
                 OnUpdateProgressChanged(100, Path.Combine(dir, "update.exe"));
@@ -114,11 +114,11 @@ namespace Quadatec.RepositoryConnector.DownloadManager
             });
 
         }
-        private void OnUpdateProgressChanged(int prgrs, string status)
+        private void OnUpdateProgressChanged(int progress, string status)
         {
             UpdateProgressChanged?.Invoke(this, new UpdateProgressChangedEventArgs()
             {
-                Progress = prgrs,
+                Progress = progress,
                 Status = status
             });
 
