@@ -85,8 +85,8 @@ namespace Quadatec.RepositoryConnector.UpdateChecker
 
                     OnUpdateCheckedSuccessfull(new UpdateCheckedEventArgs()
                     {
-                        NewRelease = ((CurrentVersion != NewRelease) ? true : false),
-                        StartUpdatePermission = (customFinishAction == null) ? true : false,
+                        NewRelease = CurrentVersion != NewRelease,
+                        StartUpdatePermission = customFinishAction == null,
                         UpdateMessage = appTree.SelectToken($"{this.JsonApplicationName}.message").ToString(),
                         Auto = auto
 
